@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Linq;
+using CustomSetup;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    public class UpgraderTests
+    {
+        const string Rec = "(Nme TEXT(100), Mnth TEXT(50), Dte DATETIME, Pl INTEGER, Vs INTEGER, Hr DOUBLE, Rv INTEGER, Bs INTEGER, Rmk TEXT(100), Aux BIT, Late BIT)";
+        const string AddPub = "INSERT INTO Pub VALUES (?,?,?,?,?,?,?,?,?,?,?,?)";
+        const string AddRec = "INSERT INTO {0} VALUES (?,?,?,?,?,?,?,?,?,?,?)";
+
+        /// <summary>An older database as the program kept it before October 2023: rows keyed by full name.</summary>
+        static string OldDatabase(string folder, params object[] rows)
+        {
+            string path = Db.Create(Path.Combine(folder, "FSDB.csa"),
+                "CREATE TABLE Pub (Nme TEXT(100), Phone TEXT(50), Address TEXT(100), Bapt BIT, Pio BIT, Grp INTEGER, RegDate DATETIME, BaptDte DATETIME, BirthDte DATETIME, Sex TEXT(20), RelName TEXT(100), RelPhone TEXT(50))",
+                "CREATE TABLE Rec " + Rec, "CREATE TABLE SentCards " + Rec, "CREATE TABLE PendingRec " + Rec,
+                "CREATE TABLE SentPub (Nme TEXT(100), Phone TEXT(50), Bapt BIT, Pio BIT, Grp INTEGER, RegDate DATETIME, BaptDte DATETIME, BirthDte DATETIME)",
+                "CREATE TABLE SentCardDate (Nme TEXT(100), DteDeleted DATETIME, Cong TEXT(100), City TEXT(100))",
+                "CREATE TABLE PendingPub (Nme TEXT(100), Phone TEXT(50), RegDate DATETIME)");
+            Db.Run(path, rows);
+            return path;
+        }
+
+        static object[] Pub(string name, int group, string sex = "Male") =>
+            new object[] { AddPub, name, "0244", "Accra", true, false, group, new DateTime(2020, 1, 5), new DateTime(2010, 3, 1), new DateTime(1990, 7, 2), sex, "Kin", "0200" };
+
+        static object[] Record(string table, string name, string month, double hours) =>
+            new object[] { string.Format(AddRec, table), name, month, new DateTime(2023, 10, 1), 1, 2, hours, 3, 4, "ok", false, false };
+
+        [Fact]
+        public void UpgradeMovesMembersRecordsMovedAwayAndPendingIntoTheTemplate()
+        {
+            string folder = Db.TempFolder();
+            string old = OldDatabase(folder,
+                Pub("Ann Smith", 1), Pub("John Paul Mensah", 2), Pub("Kofi Boateng", 1),
+                Record("Rec", "Ann Smith", "SEPTEMBER 2023", 10), Record("Rec", "Ann Smith", "OCTOBER 2023", 12),
+                Record("Rec", "John Paul Mensah", "SEPTEMBER 2023", 5),
+                new object[] { "INSERT INTO SentPub VALUES (?,?,?,?,?,?,?,?)", "Ama Efua Owusu", "0555", true, true, 3, new DateTime(2019, 1, 1), new DateTime(2015, 1, 1), new DateTime(1980, 1, 1) },
+                Record("SentCards", "Ama Efua Owusu", "AUGUST 2023", 30),
+                new object[] { "INSERT INTO SentCardDate VALUES (?,?,?,?)", "Ama Efua Owusu", new DateTime(2023, 9, 2), "North", "Kumasi" },
+                new object[] { "INSERT INTO PendingPub VALUES (?,?,?)", "Yaw Darko", "0277", new DateTime(2023, 5, 1) },
+                Record("PendingRec", "Yaw Darko", "MAY 2023", 4));
+
+            var upgrader = new DatabaseUpgraderOct2023(old);
+            upgrader.UpgradeDatabase();
+
+            string mdb = Path.Combine(folder, "FSDB.mdb");
+            Assert.True(File.Exists(mdb));
+            Assert.False(File.Exists(old));
+            Assert.Equal(new[] { 1, 2 }, Db.Query(mdb, "SELECT Grp FROM Groups ORDER BY Grp").Rows.Cast<System.Data.DataRow>().Select(r => (int)r[0]));
+
+            var pubs = Db.Query(mdb, "SELECT Pub.ID, Firstname, Othername, Surname, Groups.Grp FROM Pub INNER JOIN Groups ON Pub.GroupID = Groups.ID ORDER BY Pub.ID");
+            Assert.Equal(new[] { "Ann||Smith|1", "John|Paul|Mensah|2", "Kofi||Boateng|1" },
+                pubs.Rows.Cast<System.Data.DataRow>().Select(r => $"{r[1]}|{r[2]}|{r[3]}|{r[4]}"));
+            var annRecords = Db.Query(mdb, $"SELECT Mnth, Hr, Dte FROM Rec WHERE PubID = {pubs.Rows[0]["ID"]} ORDER BY Hr");
+            Assert.Equal(new[] { "SEPTEMBER 2023", "OCTOBER 2023" }, annRecords.Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
+            Assert.Equal(new DateTime(2023, 10, 1), annRecords.Rows[0]["Dte"]);
+            Assert.Equal(1, Db.Query(mdb, $"SELECT * FROM Rec WHERE PubID = {pubs.Rows[1]["ID"]}").Rows.Count);
+
+            var sent = Db.Query(mdb, "SELECT ID, Firstname, Othername, Surname, Grp FROM SentPub").Rows[0];
+            Assert.Equal("Ama|Efua|Owusu|3", $"{sent[1]}|{sent[2]}|{sent[3]}|{sent[4]}");
+            Assert.Equal(30.0, Db.Query(mdb, $"SELECT Hr FROM SentRec WHERE SentPubID = {sent["ID"]}").Rows[0][0]);
+            var moved = Db.Query(mdb, $"SELECT DteDeleted, Cong, City FROM SentCardDate WHERE SentPubID = {sent["ID"]}").Rows[0];
+            Assert.Equal(new DateTime(2023, 9, 2), moved[0]);
+            Assert.Equal("North Kumasi", $"{moved[1]} {moved[2]}");
+
+            var pending = Db.Query(mdb, "SELECT ID, Firstname, Surname FROM PendingPub").Rows[0];
+            Assert.Equal("Yaw Darko", $"{pending[1]} {pending[2]}");
+            Assert.Equal("MAY 2023", Db.Query(mdb, $"SELECT Mnth FROM PendingRec WHERE PendingPubID = {pending["ID"]}").Rows[0][0]);
+        }
+
+        [Fact]
+        public void UpgradeStoresAnUnknownSexAsMaleStartsAnnointedFalseAndFindsRecordsOfANameWithAnApostrophe()
+        {
+            string folder = Db.TempFolder();
+            string old = OldDatabase(folder, Pub("Sean O'Neil", 1, "M"), Pub("Esi Ansah", 1, "Female"),
+                Record("Rec", "Sean O'Neil", "JUNE 2023", 7));
+
+            new DatabaseUpgraderOct2023(old).UpgradeDatabase();
+
+            var pubs = Db.Query(Path.Combine(folder, "FSDB.mdb"), "SELECT ID, Surname, Sex, Annointed FROM Pub ORDER BY ID");
+            Assert.Equal(new[] { "O'Neil Male False", "Ansah Female False" },
+                pubs.Rows.Cast<System.Data.DataRow>().Select(r => $"{r[1]} {r[2]} {r[3]}"));
+            Assert.Equal(7.0, Db.Query(Path.Combine(folder, "FSDB.mdb"), $"SELECT Hr FROM Rec WHERE PubID = {pubs.Rows[0]["ID"]}").Rows[0][0]);
+        }
+
+        [Fact]
+        public void MakeDatabaseWritesTheTemplate()
+        {
+            string path = Path.Combine(Db.TempFolder(), "New.mdb");
+            DatabaseUpgraderOct2023.MakeDatabase(path);
+
+            var pub = Db.Query(path, "SELECT * FROM Pub");
+            Assert.Equal(0, pub.Rows.Count);
+            Assert.Contains("Annointed", pub.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(0, Db.Query(path, "SELECT * FROM PendingRec").Rows.Count);
+        }
+    }
+}
