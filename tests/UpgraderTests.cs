@@ -13,7 +13,7 @@ namespace BackEnd.Tests
         const string AddRec = "INSERT INTO {0} VALUES (?,?,?,?,?,?,?,?,?,?,?)";
 
         /// <summary>An older database as the program kept it before October 2023: rows keyed by full name.</summary>
-        static string OldDatabase(string folder, params object[] rows)
+        internal static string OldDatabase(string folder, params object[] rows)
         {
             string path = Db.Create(Path.Combine(folder, "FSDB.csa"),
                 "CREATE TABLE Pub (Nme TEXT(100), Phone TEXT(50), Address TEXT(100), Bapt BIT, Pio BIT, Grp INTEGER, RegDate DATETIME, BaptDte DATETIME, BirthDte DATETIME, Sex TEXT(20), RelName TEXT(100), RelPhone TEXT(50))",
@@ -25,7 +25,7 @@ namespace BackEnd.Tests
             return path;
         }
 
-        static object[] Pub(string name, int group, string sex = "Male") =>
+        internal static object[] Pub(string name, int group, string sex = "Male") =>
             new object[] { AddPub, name, "0244", "Accra", true, false, group, new DateTime(2020, 1, 5), new DateTime(2010, 3, 1), new DateTime(1990, 7, 2), sex, "Kin", "0200" };
 
         static object[] Record(string table, string name, string month, double hours) =>

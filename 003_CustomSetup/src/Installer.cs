@@ -30,6 +30,7 @@ namespace CustomSetup
         {
             base.Install(stateSaver);
             AppPath = Context.Parameters["targetdir"] ;
+            CheckAndUpgradeDatabase();
         }
 
         protected override void OnBeforeInstall(System.Collections.IDictionary savedState)
@@ -291,7 +292,7 @@ Or visit support.example";
             if (oldInstall)
             {
                 //upgrade database
-                DatabaseUpgraderOct2023 duo = new DatabaseUpgraderOct2023("FSDB.csa");
+                DatabaseUpgraderOct2023 duo = new DatabaseUpgraderOct2023(DataPath + "FSDB.csa");
                 duo.UpgradeDatabase();
                 
             }
@@ -336,7 +337,7 @@ Or visit support.example";
                 // The install date is written only when the key is first created, so a reinstall
                 // keeps the original value.
                 key = Registry.Users.CreateSubKey(".DEFAULT").CreateSubKey("Software").CreateSubKey("CSA").CreateSubKey("CsaPlus");
-                key.SetValue("InstDte", dt.ToBinary(), RegistryValueKind.String);
+                key.SetValue("InstDte", dt.ToBinary().ToString(), RegistryValueKind.String);
 
             }
 
