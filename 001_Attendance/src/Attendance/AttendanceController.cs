@@ -62,7 +62,7 @@ namespace Attendance
                 conn.Open();
                 using (OleDbCommand cmd = conn.CreateCommand())
                 {
-                    cmd.CommandText = "SELECT SUM(count) FROM attendance WHERE (meeting_date>=@start) AND (meeting_date <=@stop)";
+                    cmd.CommandText = "SELECT SUM(count) FROM attendance WHERE (created_at>=@start) AND (created_at <=@stop)";
                     var startDate = new DateTime(m[1], m[0], 1);
                     
                     int day = DateTime.DaysInMonth(m[1], m[0]);
@@ -262,8 +262,7 @@ namespace Attendance
         {
             var months = GetMonths(firstMonth, secondMonth).ToArray();
            
-            var data = new Dictionary<string, List<Attendance.Models.Attendance>>();
-            return data;
+            return new AttendanceController(ConnectionString).GetAttendanceByMonths(months);
 
         }
 
@@ -354,7 +353,7 @@ namespace Attendance
             using (OleDbDataAdapter da = new OleDbDataAdapter())
             {
                 da.SelectCommand = new OleDbCommand();
-                da.SelectCommand.CommandText = "SELECT  meetings.name AS [meeting], attendance.id,attendance.meeting_id, attendance.count, attendance.meeting_date FROM meetings INNER JOIN attendance ON meetings.id = attendance.meeting_id WHERE (((attendance.id)=[?]));";
+                da.SelectCommand.CommandText = "SELECT  meetings.name AS [meeting], attendance.id,attendance.meeting_id, attendance.count, attendance.created_at FROM meetings INNER JOIN attendance ON meetings.id = attendance.meeting_id WHERE (((attendance.id)=[?]));";
                 da.SelectCommand.Connection = new OleDbConnection(ConnectionString);
                 da.SelectCommand.Parameters.AddWithValue("@id",id);
                 
