@@ -16,7 +16,7 @@ namespace CPRFactory
     /// Fills one publisher record card per call. The AcroForm is held in a static field that
     /// SetValue reads, so two cards must never be filled at the same time.
     /// </summary>
-    public class Recorder
+    public class Recorder : IRecorder
     {
         //--------Declare variables ---
         public static iText.Forms.PdfAcroForm form;
@@ -185,6 +185,33 @@ namespace CPRFactory
                 returnVal = true;
             }
             return returnVal;
+        }
+
+        public bool FillCard(Dictionary<string, object> pubInfo, string SourceCPRC, string outCprc, int[] service_years, DataTable Rec, BackgroundWorker bw, int percent, out string errorMessage, bool temp = false)
+        {
+            return FillCPR(pubInfo, SourceCPRC, outCprc, service_years.Select(year => new ServiceYear(year)).ToArray(), Rec, bw, percent, out errorMessage, temp);
+        }
+
+        /// <summary>
+        /// One card per service year. With one year the card is outCprc itself; with several, each
+        /// goes beside it with its year before the extension ("Card.pdf" gives "Card 2024.pdf").
+        /// True only when every card was written; otherwise errorMessage holds the first failure's.
+        /// </summary>
+        public bool FillCPR(Dictionary<string, object> pubInfo, string SourceCPRC, string outCprc, ServiceYear[] serviceYears, DataTable Rec, BackgroundWorker bw, int percent, out string errorMessage, bool temp = false)
+        {
+            errorMessage = string.Empty;
+            bool allWritten = true;
+            foreach (ServiceYear serviceYear in serviceYears)
+            {
+                string card = serviceYears.Length == 1 ? outCprc
+                    : Path.Combine(Path.GetDirectoryName(outCprc), $"{Path.GetFileNameWithoutExtension(outCprc)} {serviceYear.Year}{Path.GetExtension(outCprc)}");
+                if (!FillCPR(pubInfo, SourceCPRC, card, serviceYear, Rec, bw, percent, out string message, temp) && allWritten)
+                {
+                    allWritten = false;
+                    errorMessage = message;
+                }
+            }
+            return allWritten;
         }
 
         /// <summary>
