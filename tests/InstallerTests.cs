@@ -9,7 +9,6 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-    [Collection("Installer")]
     public class InstallerTests
     {
         const string Marker = @"C:\ProgramData\Belnovel Technology\Congregation Secretary's Assistant\DBName.dat";
