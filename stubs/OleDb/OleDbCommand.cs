@@ -64,7 +64,7 @@ namespace System.Data.OleDb
                 try
                 {
                     foreach (string column in JetSql.SplitTopLevel(alter.Groups[2].Value))
-                        Raw($"ALTER TABLE {alter.Groups[1].Value} ADD COLUMN {JetSql.Translate(column, out _)}");
+                        Raw($"ALTER TABLE {alter.Groups[1].Value} ADD COLUMN {JetSql.Translate(JetSql.TextWithoutCase(column), out _)}");
                 }
                 catch
                 {
@@ -116,9 +116,14 @@ namespace System.Data.OleDb
         static readonly Regex Tokens = new Regex(@"'(?:[^']|'')*'|\[\?\]|@@IDENTITY\b|@\w+|\?|\bDate\(\)|\bAUTOINCREMENT\b|\bCOUNTER\b", RegexOptions.IgnoreCase);
         static readonly Regex UpdateSet = new Regex(@"^\s*UPDATE\s.*?(?=\bWHERE\b|$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         static readonly Regex QualifiedTarget = new Regex(@"[\w\[\]]+\.([\w\[\]]+)(\s*=)");
+        static readonly Regex CreateTable = new Regex(@"^(\s*CREATE\s+TABLE\s+[^(]+\()(.*)(\)[\s;]*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        static readonly Regex TextColumn = new Regex(@"^(?:\[[^\]]*\]|\w+)\s+(?:\w*(?:CHAR|TEXT)\w*|MEMO)\b(?:\s*\(\s*\d+\s*\))?", RegexOptions.IgnoreCase);
 
         public static string Translate(string sql, out int placeholders)
         {
+            Match create = CreateTable.Match(sql);
+            if (create.Success)
+                sql = create.Groups[1].Value + string.Join(", ", SplitTopLevel(create.Groups[2].Value).Select(TextWithoutCase)) + create.Groups[3].Value;
             int count = 0;
             string result = Tokens.Replace(sql, token =>
             {
@@ -133,6 +138,13 @@ namespace System.Data.OleDb
             // Jet names the updated columns with their table (SET t.col = ?); SQLite does not.
             return UpdateSet.Replace(result, set => QualifiedTarget.Replace(set.Value, "$1$2"));
         }
+
+        /// <summary>
+        /// Jet compares text without regard to case, in = as in a UNIQUE constraint: a text column's
+        /// definition (VARCHAR, TEXT(n) and the like) takes SQLite's NOCASE collation, which folds
+        /// the ASCII letters.
+        /// </summary>
+        public static string TextWithoutCase(string column) => TextColumn.Replace(column, "$0 COLLATE NOCASE");
 
         /// <summary>Splits at commas outside brackets, parentheses and quotes.</summary>
         public static IEnumerable<string> SplitTopLevel(string list)
