@@ -42,8 +42,13 @@ namespace BackEnd.Tests
                 new object[] { "INSERT INTO SentPub VALUES (?,?,?,?,?,?,?,?)", "Ama Efua Owusu", "0555", true, true, 3, new DateTime(2019, 1, 1), new DateTime(2015, 1, 1), new DateTime(1980, 1, 1) },
                 Record("SentCards", "Ama Efua Owusu", "AUGUST 2023", 30),
                 new object[] { "INSERT INTO SentCardDate VALUES (?,?,?,?)", "Ama Efua Owusu", new DateTime(2023, 9, 2), "North", "Kumasi" },
+                new object[] { "INSERT INTO SentPub VALUES (?,?,?,?,?,?,?,?)", "Yaw Boateng", "0556", true, false, 1, new DateTime(2018, 1, 1), new DateTime(2014, 1, 1), new DateTime(1985, 1, 1) },
+                Record("SentCards", "Yaw Boateng", "JULY 2023", 20),
+                new object[] { "INSERT INTO SentCardDate VALUES (?,?,?,?)", "Yaw Boateng", new DateTime(2023, 8, 3), "South", "Tamale" },
                 new object[] { "INSERT INTO PendingPub VALUES (?,?,?)", "Yaw Darko", "0277", new DateTime(2023, 5, 1) },
-                Record("PendingRec", "Yaw Darko", "MAY 2023", 4));
+                Record("PendingRec", "Yaw Darko", "MAY 2023", 4),
+                new object[] { "INSERT INTO PendingPub VALUES (?,?,?)", "Kofi Adu Darko", "0278", new DateTime(2023, 6, 1) },
+                Record("PendingRec", "Kofi Adu Darko", "JUNE 2023", 6));
 
             var upgrader = new DatabaseUpgraderOct2023(old);
             upgrader.UpgradeDatabase();
@@ -61,16 +66,15 @@ namespace BackEnd.Tests
             Assert.Equal(new DateTime(2023, 10, 1), annRecords.Rows[0]["Dte"]);
             Assert.Equal(1, Db.Query(mdb, $"SELECT * FROM Rec WHERE PubID = {pubs.Rows[1]["ID"]}").Rows.Count);
 
-            var sent = Db.Query(mdb, "SELECT ID, Firstname, Othername, Surname, Grp FROM SentPub").Rows[0];
-            Assert.Equal("Ama|Efua|Owusu|3", $"{sent[1]}|{sent[2]}|{sent[3]}|{sent[4]}");
-            Assert.Equal(30.0, Db.Query(mdb, $"SELECT Hr FROM SentRec WHERE SentPubID = {sent["ID"]}").Rows[0][0]);
-            var moved = Db.Query(mdb, $"SELECT DteDeleted, Cong, City FROM SentCardDate WHERE SentPubID = {sent["ID"]}").Rows[0];
-            Assert.Equal(new DateTime(2023, 9, 2), moved[0]);
-            Assert.Equal("North Kumasi", $"{moved[1]} {moved[2]}");
+            // Each member with a record (and transfer date), so a record that is not found leaves its member out.
+            var sent = Db.Query(mdb, "SELECT Firstname, Othername, Surname, Grp, Hr FROM SentPub INNER JOIN SentRec ON SentPub.ID = SentRec.SentPubID ORDER BY SentPub.ID");
+            Assert.Equal(new[] { "Ama|Efua|Owusu|3|30", "Yaw||Boateng|1|20" }, sent.Rows.Cast<System.Data.DataRow>().Select(r => $"{r[0]}|{r[1]}|{r[2]}|{r[3]}|{r[4]}"));
+            var moved = Db.Query(mdb, "SELECT Surname, DteDeleted, Cong, City FROM SentPub INNER JOIN SentCardDate ON SentPub.ID = SentCardDate.SentPubID ORDER BY SentPub.ID");
+            Assert.Equal(new[] { "Owusu North Kumasi", "Boateng South Tamale" }, moved.Rows.Cast<System.Data.DataRow>().Select(r => $"{r[0]} {r[2]} {r[3]}"));
+            Assert.Equal(new[] { new DateTime(2023, 9, 2), new DateTime(2023, 8, 3) }, moved.Rows.Cast<System.Data.DataRow>().Select(r => (DateTime)r[1]));
 
-            var pending = Db.Query(mdb, "SELECT ID, Firstname, Surname FROM PendingPub").Rows[0];
-            Assert.Equal("Yaw Darko", $"{pending[1]} {pending[2]}");
-            Assert.Equal("MAY 2023", Db.Query(mdb, $"SELECT Mnth FROM PendingRec WHERE PendingPubID = {pending["ID"]}").Rows[0][0]);
+            var pending = Db.Query(mdb, "SELECT Firstname, Othername, Surname, Mnth FROM PendingPub INNER JOIN PendingRec ON PendingPub.ID = PendingRec.PendingPubID ORDER BY PendingPub.ID");
+            Assert.Equal(new[] { "Yaw||Darko|MAY 2023", "Kofi|Adu|Darko|JUNE 2023" }, pending.Rows.Cast<System.Data.DataRow>().Select(r => $"{r[0]}|{r[1]}|{r[2]}|{r[3]}"));
         }
 
         [Fact]

@@ -364,6 +364,13 @@ namespace CustomSetup
                 cmd.Parameters.Clear();
             }
         }
+        /// <summary>
+        /// The old Nme that FillSentPub and FillPendingPub split: first, other and surname in that
+        /// order, one space between the parts that are there.
+        /// </summary>
+        private static string OldName(DataRow row) =>
+            string.Join(" ", new[] { row["Firstname"], row["Othername"], row["Surname"] }.Select(part => part.ToString()).Where(part => part != ""));
+
         private void FillSentRec(OleDbCommand cmd)
         {
             cmd.CommandText = $"SELECT [ID], Firstname, Surname, Othername FROM SentPub";
@@ -373,10 +380,7 @@ namespace CustomSetup
             adapter.Fill(dataTable);
             foreach (DataRow row in dataTable.Rows)
             {
-                // Column 1 is Firstname, 3 is Othername and 2 is Surname, so this rebuilds the
-                // "first other last" form that FillSentPub split.
-                string name = $"{row[1]} {row[3]} {row[2]}";
-                name = name.Trim();
+                string name = OldName(row);
                 DataRow[] recs = OldSentCards.Select($"Nme = '{name.Replace("'", "''")}'");
                 if (recs.Length > 0)
                 {
@@ -408,9 +412,7 @@ namespace CustomSetup
             foreach (DataRow row in dataTable.Rows)
             {
                 object spid = row["ID"];
-                // Joined as first, other, surname without Trim, so the match depends on the exact
-                // spacing stored in the old Nme.
-                string name = row["Firstname"].ToString() + " "+row["Othername"].ToString()+" "+row["Surname"];
+                string name = OldName(row);
                 DataRow[] modes = OldSentCardDate.Select("Nme='" + name.Replace("'", "''") + "'");
                 if (modes.Length > 0)
                 {
@@ -459,8 +461,7 @@ namespace CustomSetup
             adapter.Fill(dataTable);
             foreach (DataRow row in dataTable.Rows)
             {
-                string name = $"{row[1]} {row[2]} {row[3]}";
-                name = name.Trim();
+                string name = OldName(row);
                 DataRow[] recs = OldPendingRec.Select($"Nme = '{name.Replace("'", "''")}'");
                 if (recs.Length > 0)
                 {
