@@ -90,10 +90,10 @@ namespace BackEnd.Tests
         public void TheReportPageListsEachMonthOfARangeAcrossAYearEnd()
         {
             _controller.CreateMeeting("Midweek", "Thursday");
-            _controller.CreateMeeting("Weekend", "Sunday");
+            _controller.CreateMeeting("Talk & Study", "Sunday");
             Record("Midweek", "November 2023", 40, new DateTime(2023, 11, 30));
-            Record("Weekend", "November 2023", 60, new DateTime(2023, 11, 26));
-            Record("Weekend", "January 2024", 70, new DateTime(2024, 1, 28));
+            Record("Talk & Study", "November 2023", 60, new DateTime(2023, 11, 26));
+            Record("Talk & Study", "January 2024", 70, new DateTime(2024, 1, 28));
 
             var byMonth = AttendanceController.GetMeetingsBetweenTwoMonths("November 2023", "February 2024");
             Assert.Equal(new[] { "November 2023", "December 2023", "January 2024", "February 2024" }, byMonth.Keys);
@@ -101,7 +101,7 @@ namespace BackEnd.Tests
 
             string page = AttendanceController.GetPage(byMonth);
             Assert.Contains("<h3 class='card-header'>November 2023</h3>", page);
-            Assert.Contains("<td>Weekend</td><td>70</td><td>140</td><td>35</td>", page);
+            Assert.Contains("<td>Talk &amp; Study</td><td>70</td><td>140</td><td>35</td>", page);
             Assert.DoesNotContain("December 2023", page);
             Assert.Equal(2, page.Split(new[] { "<table" }, StringSplitOptions.None).Length - 1);
 

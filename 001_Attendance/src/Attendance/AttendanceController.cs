@@ -6,6 +6,7 @@ using System.Data.OleDb;
 using System.Collections.Generic;
 using Attendance.Models;
 using System.Data;
+using System.Net;
 
 namespace Attendance
 {
@@ -153,7 +154,7 @@ namespace Attendance
             {
                 if (toPrint[month].Count >= 1)
                 {
-                    sb.Append("<h3 class='card-header'>" + month + "</h3>");
+                    sb.Append("<h3 class='card-header'>" + WebUtility.HtmlEncode(month) + "</h3>");
                     sb.Append("<table class='table data-table'>");
                     sb.Append("<thead>");
                     sb.Append("<tr><th>Meeting</th><th>Count</th><th>Total</th><th>Average</th><th class='no-print'>Actions</th></tr>");
@@ -163,7 +164,7 @@ namespace Attendance
                     {
                         if (attendance != null)
                         {
-                            sb.Append("<tr id='tr" + attendance.ID + "'><td>" + attendance.Meeting + "</td><td>" + attendance.Count + "</td><td>" + attendance.Total + "</td><td>"+attendance.Average+ "</td><td><a href='#' id='edit" + attendance.ID + "' class='no-print'>Edit</a>|<a href='#' id='delete"+ attendance.ID+ "' class='no-print'>Delete</a></td></tr>");
+                            sb.Append("<tr id='tr" + attendance.ID + "'><td>" + WebUtility.HtmlEncode(attendance.Meeting) + "</td><td>" + attendance.Count + "</td><td>" + attendance.Total + "</td><td>"+attendance.Average+ "</td><td><a href='#' id='edit" + attendance.ID + "' class='no-print'>Edit</a>|<a href='#' id='delete"+ attendance.ID+ "' class='no-print'>Delete</a></td></tr>");
                         }
 
                     }
