@@ -37,6 +37,7 @@ namespace BackEnd.Tests
             rec.Rows.Add(7, "SEPTEMBER 2023", new DateTime(2023, 10, 2), 2, 6, "", false);
             rec.Rows.Add(7, "OCTOBER 2023", new DateTime(2023, 11, 1), 0, 32, "Aux", true);
             rec.Rows.Add(8, "NOVEMBER 2023", new DateTime(2023, 12, 1), 4, 9, "Not hers", false);
+            rec.Rows.Add(7, "DECEMBER 2023", DBNull.Value, 5, 8, "", false);
             rec.Rows.Add(7, "AUGUST 2024", new DateTime(2024, 9, 1), 1, 5, "", false);
             rec.Rows.Add(7, "SEPTEMBER 2024", new DateTime(2024, 10, 1), 3, 7, "", false);
             return rec;
@@ -85,6 +86,8 @@ namespace BackEnd.Tests
             // October, an auxiliary month: its box and hours; no studies, so the zero is blank.
             Assert.Equal(new[] { "/Yes", "", "/Yes", "32", "Aux" }, Row(v, 21));
             Assert.Equal(new[] { "/Off", null, "/Off", null, null }, Row(v, 22));
+            // December's row has no date, so its box stays unmarked.
+            Assert.Equal(new[] { "/Off", "5", "/Off", null, "" }, Row(v, 23));
             Assert.Equal(new[] { "/Yes", "1", "/Off", null, "" }, Row(v, 31));
         }
 

@@ -78,15 +78,15 @@ namespace CPRFactory
         {
             bool returnVal = false;
             List<string> privileges = (List<string>)pubInfo["Privileges"];
+            if (!TestDirectory(SourceCPRC, out errorMessage))
+                return false;
+            if (!TestDirectory(outCprc, out errorMessage))
+                return false;
             using (PdfDocument doc = new PdfDocument(new PdfReader(SourceCPRC), new PdfWriter(outCprc)))
             {
                 // Must be assigned before any SetValue call, because SetValue reads this static
                 // field.
                 form = PdfFormCreator.GetAcroForm(doc, true);
-                if (!TestDirectory(SourceCPRC, out errorMessage))
-                    return false;
-                if (!TestDirectory(outCprc, out errorMessage))
-                    return false;
                 bw.ReportProgress(percent, "Generating CPR for " + pubInfo["Nme"]);
 
                 PdfFormField field = null;
@@ -177,10 +177,9 @@ namespace CPRFactory
                     i++;
                 }
 
-                // A second SetOpenAction replaces the first, so only the dirty-flag script remains
-                // as the open action.
-                doc.GetCatalog().SetOpenAction(PdfAction.CreateJavaScript("this.calculateNow();"));
-                doc.GetCatalog().SetOpenAction(PdfAction.CreateJavaScript("this.dirty=false;"));
+                // One open action, since a second SetOpenAction would replace the first: the
+                // calculated fields are brought up to date, then the dirty flag is cleared.
+                doc.GetCatalog().SetOpenAction(PdfAction.CreateJavaScript("this.calculateNow(); this.dirty=false;"));
                 doc.Close();
                 returnVal = true;
             }
@@ -286,7 +285,7 @@ namespace CPRFactory
             month = tinfo.ToTitleCase(month);
             if (row != null)
             {
-                if (row["dte"] != null)
+                if (row["dte"] != DBNull.Value)
                     data.Add("901_" + monthIndex + "_CheckBox", "Yes");
 
                 data.Add("902_" + monthIndex + "_Text_C_SanSerif", row["Bs"]);
