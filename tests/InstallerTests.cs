@@ -57,15 +57,21 @@ namespace BackEnd.Tests
             Assert.Empty(Directory.GetFiles(Path.Combine(Target, "DATA")));
         }
 
+        /// <summary>The program's settings key under each company name in the default user's software.</summary>
+        static string[] SettingsKeys() =>
+            (Registry.Users.OpenSubKey(@".DEFAULT\SOFTWARE")?.GetSubKeyNames() ?? new string[0])
+                .Select(company => $@".DEFAULT\SOFTWARE\{company}\Congregation Secretary's Assistant Plus\")
+                .Where(key => Registry.Users.OpenSubKey(key) != null).ToArray();
+
         [Fact]
         public void CommitMakesShortcutsWritesTheRegistryRemovesCsaAndCopiesVersionInfo()
         {
             CopyProgram();
             File.WriteAllText(Path.Combine(Target, "csa.exe"), "old");
             Registry.Users.DeleteSubKeyTree(@".DEFAULT\Software\CSA", false);
+            foreach (string key in SettingsKeys()) Registry.Users.DeleteSubKeyTree(key);
             string versionFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Belnovel Technology\csap\";
-            Directory.CreateDirectory(versionFolder);
-            File.Delete(versionFolder + "VersionInfo.json");
+            if (Directory.Exists(versionFolder)) Directory.Delete(versionFolder, true);
             var state = new Hashtable();
             var installer = Host();
 
@@ -75,6 +81,9 @@ namespace BackEnd.Tests
             Assert.Contains(Shortcuts(), s => File.ReadAllText(s).Contains("Target=" + Target + "csap.exe"));
             string installDate = (string)Registry.Users.OpenSubKey(@".DEFAULT\Software\CSA\CsaPlus").GetValue("InstDte");
             Assert.Equal(DateTime.Today, DateTime.FromBinary(long.Parse(installDate)).Date);
+            string settings = SettingsKeys().Single();
+            Assert.Equal("False", Registry.Users.OpenSubKey(settings + "UseDrive").GetValue("value"));
+            Assert.Equal("", Registry.Users.OpenSubKey(settings + "FreshCPR").GetValue("Source"));
             Assert.False(File.Exists(Path.Combine(Target, "csa.exe")));
             Assert.True(File.Exists(versionFolder + "VersionInfo.json"));
         }

@@ -125,7 +125,7 @@ namespace CustomSetup
             Assembly _assembly = Assembly.GetExecutingAssembly();
             Stream resourceStream = _assembly.GetManifestResourceStream("csap.DATA.FSDB.mdb");
             long length = 0;
-            using (FileStream fileStream = File.OpenWrite(newDb + @"\FSDB.mdb"))
+            using (FileStream fileStream = File.Create(newDb + @"\FSDB.mdb"))
             {
                 while (resourceStream.Position < resourceStream.Length)
                 {
@@ -145,7 +145,7 @@ namespace CustomSetup
             Assembly _assembly = Assembly.GetAssembly(typeof(DatabaseUpgraderOct2023));
             Stream resourceStream = _assembly.GetManifestResourceStream(_assembly.GetName().Name + ".DATA.FSDB.mdb");
             long length = 0;
-            using (FileStream fileStream = File.OpenWrite(databaseFileName))
+            using (FileStream fileStream = File.Create(databaseFileName))
             {
                 while (resourceStream.Position < resourceStream.Length)
                 {
@@ -229,8 +229,8 @@ namespace CustomSetup
         }
         /// <summary>
         /// Splits each old single-field name into parts. "John Paul Smith" gives first John, other
-        /// Paul, surname Smith. "John Smith" gives John, Smith and an empty other name. A name
-        /// without a space has no fullname[1] and throws, and words after the third are dropped.
+        /// Paul, surname Smith. "John Smith" gives John, Smith and an empty other name. A single
+        /// word is the first name alone, and words after the third are dropped.
         /// </summary>
         private void FillPub(OleDbCommand cmd)
         {
@@ -239,7 +239,7 @@ namespace CustomSetup
                 string t = pubRow["Nme"].ToString().Trim();
                 string[] fullname = t.Split(' ');
                 string firstname = fullname[0];
-                string lastname = fullname.Length > 2 ? fullname[2] : fullname[1];
+                string lastname = fullname.Length > 2 ? fullname[2] : fullname.Length > 1 ? fullname[1] : "";
                 string othername = fullname.Length > 2 ? fullname[1] : "";
 
                 int grpID = 1;
@@ -357,7 +357,7 @@ namespace CustomSetup
                 string t = pubRow["Nme"].ToString().Trim();
                 string[] fullname = t.Split(' ');
                 string firstname = fullname[0];
-                string lastname = fullname.Length > 2 ? fullname[2] : fullname[1];
+                string lastname = fullname.Length > 2 ? fullname[2] : fullname.Length > 1 ? fullname[1] : "";
                 string othername = fullname.Length > 2 ? fullname[1] : "";
                 cmd.Parameters.AddWithValue("?", firstname);
                 cmd.Parameters.AddWithValue("?", lastname);
@@ -386,10 +386,7 @@ namespace CustomSetup
 
             foreach (DataRow pubRow in allPub.Rows)
             {
-                // Columns 1, 3 and 2 are Firstname, Othername and Surname, the same order as the
-                // old Nme field.
-                string name = String.Format("{0} {1} {2}", pubRow[1], pubRow[3], pubRow[2]);
-                name = name.Trim();
+                string name = DatabaseUpgraderOct2023.OldName(pubRow);
                 DataRow[] recRows = OldSentCards.Select(String.Format("Nme = '{0}'", name.Replace("'", "''")));
                 if (recRows.Length > 0)
                 {
@@ -425,7 +422,7 @@ namespace CustomSetup
             foreach (DataRow pubRow in allPub.Rows)
             {
                 object ID = pubRow["ID"];
-                string nme = (pubRow["Firstname"].ToString()) + " " + pubRow["Othername"].ToString() + " " + pubRow["Surname"];
+                string nme = DatabaseUpgraderOct2023.OldName(pubRow);
 
                 DataRow[] sentCardRows = OldSentCardDate.Select("Nme='" + nme.Replace("'", "''") + "'");
                 if (sentCardRows.Length > 0)
@@ -453,7 +450,7 @@ namespace CustomSetup
                 string t = pubRow["Nme"].ToString().Trim();
                 string[] fullname = t.Split(' ');
                 string firstname = fullname[0];
-                string lastname = fullname.Length > 2 ? fullname[2] : fullname[1];
+                string lastname = fullname.Length > 2 ? fullname[2] : fullname.Length > 1 ? fullname[1] : "";
                 string othername = fullname.Length > 2 ? fullname[1] : "";
 
                 cmd.CommandText = "INSERT INTO PendingPub (Firstname, Surname, Othername, Phone, RegDate) VALUES (?, ?, ?, ?, ?)";
@@ -478,8 +475,7 @@ namespace CustomSetup
 
             foreach (DataRow pubRow in allPub.Rows)
             {
-                string name = String.Format("{0} {1} {2}", pubRow["Firstname"], pubRow["Surname"], pubRow["Othername"]);
-                name = name.Trim();
+                string name = DatabaseUpgraderOct2023.OldName(pubRow);
                 DataRow[] recRows = OldPendingRec.Select(String.Format("Nme = '{0}'", name.Replace("'", "''")));
 
                 if (recRows.Length > 0)

@@ -121,7 +121,7 @@ namespace CustomSetup
             Stream str = asm.GetManifestResourceStream(@"csap.DATA.FSDB.mdb");
             
             long i = 0;
-            using (var fileStream = File.OpenWrite(directory + @"\FSDB.mdb"))
+            using (var fileStream = File.Create(directory + @"\FSDB.mdb"))
             {
                 // The loop tests Position, so ReadByte's -1 end marker never reaches
                 // Convert.ToByte, which would throw on it.
@@ -148,7 +148,7 @@ namespace CustomSetup
             string str = $"{asm.GetName().Name}.DATA.FSDB.mdb";
             Stream ms = asm.GetManifestResourceStream(str);
             long i = 0;
-            using (var fileStream = File.OpenWrite(databaseFileName))
+            using (var fileStream = File.Create(databaseFileName))
             {
                 while (ms.Position < ms.Length)
                 {
@@ -230,9 +230,9 @@ namespace CustomSetup
                 // get 1st, other and lastname
                 string[] names = row["Nme"].ToString().Trim().Split(' ');
                 string firtname = names[0];
-                // Expects at least two space-separated words. "Ann Smith" gives first "Ann",
-                // surname "Smith" and no other name. "Ann Mary Smith" puts "Mary" in Othername.
-                string lastname = names.Length > 2 ? names[2] : names[1];
+                // "Ann Smith" gives first "Ann", surname "Smith" and no other name. "Ann Mary Smith"
+                // puts "Mary" in Othername. A single word is the first name alone.
+                string lastname = names.Length > 2 ? names[2] : names.Length > 1 ? names[1] : "";
                 string othername = names.Length > 2 ? names[1] : "";
                 // get grpId    
                 int grpID = 1;
@@ -344,7 +344,7 @@ namespace CustomSetup
                 string[] names = row["Nme"].ToString().Trim()
                                                       .Split(' ');
                 string firtname = names[0];
-                string lastname = names.Length > 2 ? names[2] : names[1];
+                string lastname = names.Length > 2 ? names[2] : names.Length > 1 ? names[1] : "";
                 string othername = names.Length > 2 ? names[1] : "";
                 
                 cmd.Parameters.AddWithValue("?", firtname);
@@ -368,7 +368,7 @@ namespace CustomSetup
         /// The old Nme that FillSentPub and FillPendingPub split: first, other and surname in that
         /// order, one space between the parts that are there.
         /// </summary>
-        private static string OldName(DataRow row) =>
+        internal static string OldName(DataRow row) =>
             string.Join(" ", new[] { row["Firstname"], row["Othername"], row["Surname"] }.Select(part => part.ToString()).Where(part => part != ""));
 
         private void FillSentRec(OleDbCommand cmd)
@@ -439,7 +439,7 @@ namespace CustomSetup
                 string[] names = row["Nme"].ToString().Trim()
                                                       .Split(' ');
                 string firtname = names[0];
-                string lastname = names.Length > 2 ? names[2] : names[1];
+                string lastname = names.Length > 2 ? names[2] : names.Length > 1 ? names[1] : "";
                 string othername = names.Length > 2 ? names[1] : "";
                 cmd.CommandText = "INSERT INTO PendingPub (Firstname, Surname, Othername, Phone, RegDate) VALUES (?, ?, ?, ?, ?)";
                 cmd.Parameters.AddWithValue("?", firtname);

@@ -347,7 +347,7 @@ Or visit support.example";
             //
             try
             {
-                key = Registry.Users.CreateSubKey(@"SOFTWARE").CreateSubKey(Application.CompanyName).
+                key = Registry.Users.CreateSubKey(".DEFAULT").CreateSubKey(@"SOFTWARE").CreateSubKey(Application.CompanyName).
                     CreateSubKey("Congregation Secretary's Assistant Plus").CreateSubKey("UseDrive", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 // A bool with no explicit kind is stored as the string "False".
                 key.SetValue("value", false);
@@ -355,7 +355,7 @@ Or visit support.example";
 
                 //  Fresh CPR added for CSA plus
                 //
-                key = Registry.Users.CreateSubKey(@"SOFTWARE").CreateSubKey(Application.CompanyName).
+                key = Registry.Users.CreateSubKey(".DEFAULT").CreateSubKey(@"SOFTWARE").CreateSubKey(Application.CompanyName).
                     CreateSubKey("Congregation Secretary's Assistant Plus").CreateSubKey("FreshCPR", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 
                 key.SetValue("Source", string.Empty, RegistryValueKind.String); 
@@ -380,8 +380,8 @@ Or visit support.example";
 
             try
             {
-                // An existing copy is overwritten. If the target folder doesn't exist, the copy
-                // throws and false is returned after logging.
+                // The folder is made on a first install; an existing copy is overwritten.
+                Directory.CreateDirectory(localrojexDir);
                 File.Copy(file, localInfoFile, true);
                 return true;
             }
