@@ -83,6 +83,24 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task AFailedInsertRollsBackAndIsReported()
+        {
+            const string meetings = "CREATE TABLE meetings ([id] INTEGER PRIMARY KEY, [name] VARCHAR(220))";
+            string own = Database("Own.mdb", Pub(1, "Ann"), meetings, new object[] { "INSERT INTO meetings VALUES (?,?)", 1, "Midweek" });
+            // A new meeting by name whose id the program's database already holds.
+            string other = Database("Other.mdb", Pub(1, "Ann"), Pub(2, "Kofi"), meetings, new object[] { "INSERT INTO meetings VALUES (?,?)", 1, "Weekend" });
+
+            object[] result = await new Importer(own, other, Db.ConString(own), "Pub", "Meetings").Import(Worker());
+
+            Assert.Equal(new object[] { 0, 0 }, result.Take(2));
+            Assert.NotEqual("Finished", result[2]);
+            Assert.Equal(new[] { "Ann" }, Column(own, "SELECT Firstname FROM Pub"));
+        }
+
+        [Fact]
+        public void AColumnGivenOnlyItsNameHoldsText() => Assert.Equal(typeof(string), new myDataColumn("Nme").DataType);
+
+        [Fact]
         public void AFileThatIsNoDatabaseOrOfAnOlderLayoutIsRefused()
         {
             string own = Own();

@@ -207,96 +207,109 @@ namespace DataExchange
             }
             float progress = 0;
             int counter = 0;
-            // With nothing to add, no connection is opened, and the method returns zeros with
-            // "Finished".
-            if (ToAdd.Count < 1)
+            try
             {
-                nameCount = 0;
-                counter = 0;
-                error = "Finished";
-                return new Object[] { nameCount, counter, error };
-            }
-            using (OleDbConnection connection = new OleDbConnection(currentConString))
-            {
-                connection.Open();
-                // A single transaction covers every table, so a cancelled import adds nothing.
-                OleDbTransaction trans = connection.BeginTransaction();
-                OleDbCommand command = new OleDbCommand();
-                command.Transaction = trans;
-                command.Connection = connection;
-                foreach (var table in ToAdd.Keys)
+                // With nothing to add, no connection is opened, and the method returns zeros with
+                // "Finished".
+                if (ToAdd.Count < 1)
                 {
-                    foreach (DataRow row in ToAdd[table])
-                    {
-                        // The dictionary key doubles as the destination table name, so the keys
-                        // added in RunExtract must match real table names.
-                        string importCommand = $"INSERT INTO {table} VALUES(";
-
-                        foreach (DataColumn column in row.Table.Columns)
-                        {
-                            importCommand += "?,";
-                        }
-                        // Drops the final comma from the placeholder list, so "(?,?,?," becomes
-                        // "(?,?,?)".
-                        importCommand = importCommand.Substring(0, importCommand.Length - 1);
-                        importCommand += ")";
-                        command.CommandText = importCommand;
-
-                        command.Parameters.Clear();
-
-                        // OLE DB parameters are positional, so values go in column order. The
-                        // imported table's column order must match the destination table's column
-                        // order.
-                        foreach (DataColumn col in row.Table.Columns)
-                        {
-                            object value = row[col.ColumnName];
-
-                            command.Parameters.AddWithValue("?", value);
-                        }
-
-                        // Cancellation is checked before each insert. Rolling back leaves the
-                        // current database as it was before the import began.
-                        if (bw.CancellationPending)
-                        {
-                            trans.Rollback();
-                            nameCount = 0;
-                            counter = 0;
-                            error = "Cancelled";
-                            return new Object[] { nameCount, counter, error };
-                        }
-                        try
-                        {
-                            command.ExecuteNonQuery();
-
-                        }
-                        catch (Exception ex)
-                        {
-                            Console.WriteLine(ex.Message);
-                        }
-
-                        // Counts every row attempted, including rows whose insert raised an
-                        // exception above.
-                        counter++;
-                        // Integer percentage of rows processed. For example, 3 of 8 rows gives
-                        // 300/8 = 37.
-                        progress = (counter * 100 / totalCount);
-                        bw.ReportProgress((int)progress, "Adding records in table :" + table + ". Total records added:" + counter);
-
-
-                    }
+                    nameCount = 0;
+                    counter = 0;
+                    error = "Finished";
+                    return new Object[] { nameCount, counter, error };
                 }
-
-                // All inserts become visible together only here. An exception that escapes before
-                // this point leaves the transaction uncommitted.
-                trans.Commit();
-            }
-            // The temp copy is removed only after the commit. A failure to delete it is ignored.
-            if (tempFileMade)
-            {
-                if (File.Exists(tempFile))
+                using (OleDbConnection connection = new OleDbConnection(currentConString))
                 {
-                    FileInfo info = new FileInfo(tempFile);
-                    try { info.Delete(); } catch { }
+                    connection.Open();
+                    // A single transaction covers every table, so a cancelled import adds nothing.
+                    OleDbTransaction trans = connection.BeginTransaction();
+                    OleDbCommand command = new OleDbCommand();
+                    command.Transaction = trans;
+                    command.Connection = connection;
+                    foreach (var table in ToAdd.Keys)
+                    {
+                        foreach (DataRow row in ToAdd[table])
+                        {
+                            // The dictionary key doubles as the destination table name, so the keys
+                            // added in RunExtract must match real table names.
+                            string importCommand = $"INSERT INTO {table} VALUES(";
+
+                            foreach (DataColumn column in row.Table.Columns)
+                            {
+                                importCommand += "?,";
+                            }
+                            // Drops the final comma from the placeholder list, so "(?,?,?," becomes
+                            // "(?,?,?)".
+                            importCommand = importCommand.Substring(0, importCommand.Length - 1);
+                            importCommand += ")";
+                            command.CommandText = importCommand;
+
+                            command.Parameters.Clear();
+
+                            // OLE DB parameters are positional, so values go in column order. The
+                            // imported table's column order must match the destination table's column
+                            // order.
+                            foreach (DataColumn col in row.Table.Columns)
+                            {
+                                object value = row[col.ColumnName];
+
+                                command.Parameters.AddWithValue("?", value);
+                            }
+
+                            // Cancellation is checked before each insert. Rolling back leaves the
+                            // current database as it was before the import began.
+                            if (bw.CancellationPending)
+                            {
+                                trans.Rollback();
+                                nameCount = 0;
+                                counter = 0;
+                                error = "Cancelled";
+                                return new Object[] { nameCount, counter, error };
+                            }
+                            try
+                            {
+                                command.ExecuteNonQuery();
+
+                            }
+                            catch (Exception ex)
+                            {
+                                Console.WriteLine(ex.Message);
+                                // A failed insert undoes the whole import, as a cancel does, and its
+                                // message is the status.
+                                trans.Rollback();
+                                nameCount = 0;
+                                counter = 0;
+                                error = ex.Message;
+                                return new Object[] { nameCount, counter, error };
+                            }
+
+                            // Counts every row inserted.
+                            counter++;
+                            // Integer percentage of rows processed. For example, 3 of 8 rows gives
+                            // 300/8 = 37.
+                            progress = (counter * 100 / totalCount);
+                            bw.ReportProgress((int)progress, "Adding records in table :" + table + ". Total records added:" + counter);
+
+
+                        }
+                    }
+
+                    // All inserts become visible together only here. An exception that escapes before
+                    // this point leaves the transaction uncommitted.
+                    trans.Commit();
+                }
+            }
+            finally
+            {
+                // The temp copy is removed on every way out: after the commit, a rollback, or when
+                // nothing was new. A failure to delete it is ignored.
+                if (tempFileMade)
+                {
+                    if (File.Exists(tempFile))
+                    {
+                        FileInfo info = new FileInfo(tempFile);
+                        try { info.Delete(); } catch { }
+                    }
                 }
             }
             await Task.Delay(1);
@@ -493,7 +506,7 @@ namespace DataExchange
         public myDataColumn(string ColumnName, Type DataType = null, string Expression = "")
         {
             this.ColumnName = ColumnName;
-            this.DataType = DataType;
+            this.DataType = DataType ?? typeof(string);
             this.Expression = Expression;
             this.ColumnName = ColumnName;
         }
