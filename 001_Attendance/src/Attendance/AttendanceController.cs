@@ -75,7 +75,7 @@ namespace Attendance
                     var sum =cmd.ExecuteScalar().ToString();
                     if (int.TryParse(sum, out int total))
                     {
-                        return int.Parse(sum.ToString());
+                        return int.Parse(sum);
                     }
 
                 }
@@ -477,7 +477,7 @@ namespace Attendance
                             cmd.ExecuteNonQuery();
                             return true;
                         }
-                        catch (OleDbException ex)
+                        catch (OleDbException)
                         {
                             return false;
                         }

@@ -83,7 +83,7 @@ namespace Attendance.Models
                             {
                                 MeetingId = (int)rdr["meeting_id"],
                                 Count = (int)rdr["count"],
-                                Month = (string)month,
+                                Month = month,
                                 Total= (int)rdr["total"],
                                 Average= (double)rdr["average"]
                             };
