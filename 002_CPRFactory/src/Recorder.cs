@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
-using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -29,7 +28,6 @@ namespace CPRFactory
         public void RealignDoc(string src, out string dest)
         {
             dest = Path.GetTempPath() + @"\tempCpr.pdf";
-            MemoryStream ms = new MemoryStream();
 
             using (PdfDocument pdfDoc = new PdfDocument(new PdfReader(src), new PdfWriter(dest)))
             {
@@ -94,7 +92,7 @@ namespace CPRFactory
                 {
                     // The service-year field acts as a marker for a valid card. Without it the
                     // output is discarded before anything is written.
-                    field = (form.GetField("900_13_Text_C_SanSerif"));
+                    field = form.GetField("900_13_Text_C_SanSerif");
                 }
                 catch
                 {
@@ -109,11 +107,11 @@ namespace CPRFactory
                 // Name and phone share one field, separated by a fixed run of spaces.
                 SetValue("900_1_Text_SanSerif", pubInfo["Nme"].ToString() + "             " + pubInfo["Phone"].ToString());
 
-                string monthValue = pubInfo["BirthDte"] != DBNull.Value ? pubInfo["BirthDte"].ToString() : "";
-                SetValue("900_2_Text_SanSerif", monthValue);
+                string dateValue = pubInfo["BirthDte"] != DBNull.Value ? pubInfo["BirthDte"].ToString() : "";
+                SetValue("900_2_Text_SanSerif", dateValue);
 
-                monthValue = pubInfo["BaptDte"] != DBNull.Value ? pubInfo["BaptDte"].ToString() : "";
-                SetValue("900_5_Text_SanSerif", monthValue);
+                dateValue = pubInfo["BaptDte"] != DBNull.Value ? pubInfo["BaptDte"].ToString() : "";
+                SetValue("900_5_Text_SanSerif", dateValue);
 
                 if (pubInfo["Sex"].ToString() == "Male")
                     SetValue("900_3_CheckBox", "Yes");
@@ -157,15 +155,14 @@ namespace CPRFactory
                     SetValue("900_10_CheckBox", "Yes");
                     showHour = true;
                 }
-                Dictionary<string, object> x = NewBindDataToControl(Rec, serviceYear, pubInfo["ID"].ToString(), showHour);
+                Dictionary<string, object> fieldValues = NewBindDataToControl(Rec, serviceYear, pubInfo["ID"].ToString(), showHour);
                 int i = 0;
-                string[] keys = x.Keys.ToArray();
-                object[] datas = x.Values.ToArray();
-                i = 0;
+                string[] keys = fieldValues.Keys.ToArray();
+                object[] values = fieldValues.Values.ToArray();
                 while (i < keys.Length)
                 {
                     string fieldName = keys[i].ToString();
-                    string data = datas[i].ToString();
+                    string data = values[i].ToString();
 
                     // A zero is left blank on the card instead of printing "0".
                     if (data == "0")
@@ -221,7 +218,6 @@ namespace CPRFactory
         {
             try
             {
-                Font font = new Font("Arial", 12);
                 form.GetField(field).SetValue(value, true);
                 return true;
             }
@@ -241,33 +237,32 @@ namespace CPRFactory
         {
             reportTable.CaseSensitive = false;
             Dictionary<string, object> bindData = new Dictionary<string, object>();
-            string[] aCollection = new string[12];
-            aCollection = ServiceYear.Months.ToArray();
+            string[] months = ServiceYear.Months.ToArray();
             bindData.Add("900_13_Text_C_SanSerif", ServiceYear.Year.ToString());
             int mIndex = 20;
             // Single quotes are doubled so a quote in an ID or month does not break the Select
             // filter string.
             string publisherFilter = (PublisherID ?? string.Empty).Replace("'", "''");
 
-            for (int z = 0; z < aCollection.Length; z++)
+            for (int z = 0; z < months.Length; z++)
             {
-                string text = aCollection[z];
+                string text = months[z];
                 string monthFilter = (text ?? string.Empty).Replace("'", "''");
-                DataRow[] DR = null;
+                DataRow[] rows = null;
                 DataRow dataRow = null;
                 try
                 {
-                    DR = reportTable.Select("PubID='" + publisherFilter + "' AND Mnth='" + monthFilter + "'");
+                    rows = reportTable.Select("PubID='" + publisherFilter + "' AND Mnth='" + monthFilter + "'");
                 }
                 catch (Exception ex)
                 {
                     // If the PubID filter throws, the same lookup is retried on SentPubID.
-                    try { DR = reportTable.Select("SentPubID='" + publisherFilter + "' AND Mnth='" + monthFilter + "'"); } catch { }
+                    try { rows = reportTable.Select("SentPubID='" + publisherFilter + "' AND Mnth='" + monthFilter + "'"); } catch { }
                     Console.WriteLine(ex.Message);
                 }
 
                 // Only the first matching row is used when several rows match.
-                dataRow = DR.Length > 0 ? DR[0] : null;
+                dataRow = rows.Length > 0 ? rows[0] : null;
                 BindRecord(ref bindData, showHour, text, mIndex, dataRow);
                 mIndex++;
             }
