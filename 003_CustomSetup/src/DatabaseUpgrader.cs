@@ -119,19 +119,16 @@ namespace CustomSetup
         /// </summary>
         private void MakeNewDatabase()
         {
-            UnicodeEncoding encoding = new UnicodeEncoding();
             // Get the resource into a stream.
             string newDb = new FileInfo(ConstringBuilder.DataSource).Directory.FullName;
             Assembly _assembly = Assembly.GetExecutingAssembly();
             Stream resourceStream = _assembly.GetManifestResourceStream("csap.DATA.FSDB.mdb");
-            long length = 0;
             using (FileStream fileStream = File.Create(newDb + @"\FSDB.mdb"))
             {
                 while (resourceStream.Position < resourceStream.Length)
                 {
                     byte theByte = (byte)resourceStream.ReadByte();
                     fileStream.WriteByte(theByte);
-                    length++;
                 }
                 fileStream.Flush();
             }
@@ -140,18 +137,15 @@ namespace CustomSetup
         }
         public static void MakeDatabase(string databaseFileName)
         {
-            UnicodeEncoding encoding = new UnicodeEncoding();
             // Get the resource into a stream.
             Assembly _assembly = Assembly.GetAssembly(typeof(DatabaseUpgraderOct2023));
             Stream resourceStream = _assembly.GetManifestResourceStream(_assembly.GetName().Name + ".DATA.FSDB.mdb");
-            long length = 0;
             using (FileStream fileStream = File.Create(databaseFileName))
             {
                 while (resourceStream.Position < resourceStream.Length)
                 {
                     byte theByte = (byte)resourceStream.ReadByte();
                     fileStream.WriteByte(theByte);
-                    length++;
                 }
                 fileStream.Flush();
             }

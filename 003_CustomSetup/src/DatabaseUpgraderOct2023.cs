@@ -113,27 +113,24 @@ namespace CustomSetup
 
         private void MakeNewDatabase()
         {
-            UnicodeEncoding unicodeEncoding = new UnicodeEncoding();
             string directory = new FileInfo(ConstringBuilder.DataSource).Directory.FullName;
             var asm = Assembly.GetExecutingAssembly();
             // GetManifestResourceStream returns null when the name does not match, and the loop
             // below then throws.
-            Stream str = asm.GetManifestResourceStream(@"csap.DATA.FSDB.mdb");
+            Stream resourceStream = asm.GetManifestResourceStream(@"csap.DATA.FSDB.mdb");
             
-            long i = 0;
             using (var fileStream = File.Create(directory + @"\FSDB.mdb"))
             {
                 // The loop tests Position, so ReadByte's -1 end marker never reaches
                 // Convert.ToByte, which would throw on it.
-                while (str.Position < str.Length)
+                while (resourceStream.Position < resourceStream.Length)
                 {
-                    byte bt = Convert.ToByte(str.ReadByte());
+                    byte bt = Convert.ToByte(resourceStream.ReadByte());
                     fileStream.WriteByte(bt);
-                    i++;
                 }
                 fileStream.Flush();
             }
-            str.Close();
+            resourceStream.Close();
             NewDatabase = directory + @"\FSDB.mdb";
         }
 
@@ -143,30 +140,27 @@ namespace CustomSetup
         /// </summary>
         public static void MakeDatabase(string databaseFileName)
         {
-            UnicodeEncoding unicodeEncoding = new UnicodeEncoding();
             Assembly asm = Assembly.GetAssembly(typeof(DatabaseUpgraderOct2023));
-            string str = $"{asm.GetName().Name}.DATA.FSDB.mdb";
-            Stream ms = asm.GetManifestResourceStream(str);
-            long i = 0;
+            string resourceName = $"{asm.GetName().Name}.DATA.FSDB.mdb";
+            Stream resourceStream = asm.GetManifestResourceStream(resourceName);
             using (var fileStream = File.Create(databaseFileName))
             {
-                while (ms.Position < ms.Length)
+                while (resourceStream.Position < resourceStream.Length)
                 {
-                    byte bt = Convert.ToByte(ms.ReadByte());
+                    byte bt = Convert.ToByte(resourceStream.ReadByte());
                     fileStream.WriteByte(bt);
-                    i++;
                 }
                 fileStream.Flush();
             }
 
-            ms.Close();
+            resourceStream.Close();
         }
         private string GetPassword()
         {
             Assembly asm = Assembly.GetAssembly(typeof(DatabaseUpgraderOct2023));
-            string str = $"{asm.GetName().Name}.DATA.Psw.txt";
-            Stream ms = asm.GetManifestResourceStream(str);
-            using (StreamReader sr = new StreamReader(ms))
+            string resourceName = $"{asm.GetName().Name}.DATA.Psw.txt";
+            Stream resourceStream = asm.GetManifestResourceStream(resourceName);
+            using (StreamReader sr = new StreamReader(resourceStream))
             {
                 return sr.ReadToEnd();
             }
@@ -229,7 +223,7 @@ namespace CustomSetup
             {
                 // get 1st, other and lastname
                 string[] names = row["Nme"].ToString().Trim().Split(' ');
-                string firtname = names[0];
+                string firstname = names[0];
                 // "Ann Smith" gives first "Ann", surname "Smith" and no other name. "Ann Mary Smith"
                 // puts "Mary" in Othername. A single word is the first name alone.
                 string lastname = names.Length > 2 ? names[2] : names.Length > 1 ? names[1] : "";
@@ -246,7 +240,7 @@ namespace CustomSetup
                 // must be cleared before the next statement.
                 cmd.Parameters.Clear();
                 cmd.CommandText = "INSERT INTO Pub (Firstname, Surname, Othername, Phone, Address, Bapt, Pio, GroupID, RegDate, BaptDte, BirthDte, Sex, Annointed, RelName, RelPhone) VALUES (?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)";
-                cmd.Parameters.AddWithValue("?", firtname);
+                cmd.Parameters.AddWithValue("?", firstname);
                 cmd.Parameters.AddWithValue("?", lastname);
                 cmd.Parameters.AddWithValue("?", othername);
                 cmd.Parameters.AddWithValue("?", row["Phone"]);
@@ -343,11 +337,11 @@ namespace CustomSetup
             {
                 string[] names = row["Nme"].ToString().Trim()
                                                       .Split(' ');
-                string firtname = names[0];
+                string firstname = names[0];
                 string lastname = names.Length > 2 ? names[2] : names.Length > 1 ? names[1] : "";
                 string othername = names.Length > 2 ? names[1] : "";
                 
-                cmd.Parameters.AddWithValue("?", firtname);
+                cmd.Parameters.AddWithValue("?", firstname);
                 cmd.Parameters.AddWithValue("?", lastname);
                 cmd.Parameters.AddWithValue("?", othername);
                 cmd.Parameters.AddWithValue("?", row["Phone"]);
@@ -413,10 +407,10 @@ namespace CustomSetup
             {
                 object spid = row["ID"];
                 string name = OldName(row);
-                DataRow[] modes = OldSentCardDate.Select("Nme='" + name.Replace("'", "''") + "'");
-                if (modes.Length > 0)
+                DataRow[] sentCardRows = OldSentCardDate.Select("Nme='" + name.Replace("'", "''") + "'");
+                if (sentCardRows.Length > 0)
                 {
-                    foreach (DataRow r in modes)
+                    foreach (DataRow r in sentCardRows)
                     {
                         cmd.CommandText = $"INSERT INTO SentCardDate (SentPubID, DteDeleted, Cong, City) VALUES(?,?,?,?);";
                         cmd.Parameters.AddRange(new OleDbParameter[] {
@@ -438,11 +432,11 @@ namespace CustomSetup
             {
                 string[] names = row["Nme"].ToString().Trim()
                                                       .Split(' ');
-                string firtname = names[0];
+                string firstname = names[0];
                 string lastname = names.Length > 2 ? names[2] : names.Length > 1 ? names[1] : "";
                 string othername = names.Length > 2 ? names[1] : "";
                 cmd.CommandText = "INSERT INTO PendingPub (Firstname, Surname, Othername, Phone, RegDate) VALUES (?, ?, ?, ?, ?)";
-                cmd.Parameters.AddWithValue("?", firtname);
+                cmd.Parameters.AddWithValue("?", firstname);
                 cmd.Parameters.AddWithValue("?", lastname);
                 cmd.Parameters.AddWithValue("?", othername);
                 cmd.Parameters.AddWithValue("?", row["Phone"]);

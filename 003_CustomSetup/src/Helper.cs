@@ -28,12 +28,12 @@ namespace CustomSetup
             shortcut.Save();
             shortcut = null;
 
-            string myDocPath = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + Path.DirectorySeparatorChar;
+            string startMenuPath = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + Path.DirectorySeparatorChar;
 
             // Creates the Start menu folder if it is missing, so the shortcut can be saved there.
-            if (!Directory.Exists(myDocPath))
-                Directory.CreateDirectory(myDocPath);
-            shortcut = shell.CreateShortcut(myDocPath + shortcutName);
+            if (!Directory.Exists(startMenuPath))
+                Directory.CreateDirectory(startMenuPath);
+            shortcut = shell.CreateShortcut(startMenuPath + shortcutName);
 
             shortcut.Description = description;
             shortcut.Hotkey = "Ctrl+Shift+C";

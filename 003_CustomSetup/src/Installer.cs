@@ -88,9 +88,9 @@ Or visit support.example";
             string shortcutName = "Congregation Secretary's Assistant Plus.lnk";
             // The trailing separator is needed because the shortcut name is appended by plain
             // concatenation.
-            object shDesktop = (object)(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) + Path.DirectorySeparatorChar);
+            string shDesktop = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) + Path.DirectorySeparatorChar;
             IWshRuntimeLibrary.WshShell shell = new IWshRuntimeLibrary.WshShell();
-            string shortcutAddress = (string)shDesktop + shortcutName;
+            string shortcutAddress = shDesktop + shortcutName;
             IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutAddress);
             shortcut.Description = Description;
             shortcut.Hotkey = "Ctrl+Shift+C";
@@ -98,12 +98,12 @@ Or visit support.example";
             shortcut.Save();
             shortcut = null;
 
-            string shS = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu) + Path.DirectorySeparatorChar;
-            if (!Directory.Exists(shS))
+            string startMenuPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu) + Path.DirectorySeparatorChar;
+            if (!Directory.Exists(startMenuPath))
             {
-                Directory.CreateDirectory(shS);
+                Directory.CreateDirectory(startMenuPath);
             }
-            shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shS + shortcutName);
+            shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(startMenuPath + shortcutName);
             shortcut.Description = Description;
             shortcut.Hotkey = "Ctrl+Shift+C";
             shortcut.TargetPath = appFolder;
@@ -123,7 +123,7 @@ Or visit support.example";
 
             
             
-            string nup_exe = "";
+            string exePath = "";
 
             string appDir = Context.Parameters["TARGETDIR"];
             
@@ -134,20 +134,20 @@ Or visit support.example";
                 
                 // TARGETDIR is joined without a separator, so this relies on it ending in a
                 // backslash; "C:\App\" gives "C:\App\csap.exe".
-                nup_exe = appDir + "csap.exe";
+                exePath = appDir + "csap.exe";
 
 
-                nup_exe = nup_exe.Replace(@"\\", @"\");
+                exePath = exePath.Replace(@"\\", @"\");
                 
-                if (File.Exists(nup_exe))
+                if (File.Exists(exePath))
                 {
-                    Helper.MakeShortCuts(nup_exe);
+                    Helper.MakeShortCuts(exePath);
 
                     SetRegistryValues();
                     #region here
                     // Starts the application without waiting, so the report below runs while it
                     // loads.
-                    System.Diagnostics.Process.Start(nup_exe);
+                    System.Diagnostics.Process.Start(exePath);
                     // The older csa.exe is removed only when the new csap.exe was found.
                     if (File.Exists(appDir + @"\csa.exe"))
                     {
@@ -166,7 +166,7 @@ Or visit support.example";
                 #region http reporting
                 // Runs even when csap.exe was not found; the load then throws, skipping the
                 // report, and the outer catch logs it.
-                Assembly assembly = Assembly.UnsafeLoadFrom(nup_exe);
+                Assembly assembly = Assembly.UnsafeLoadFrom(exePath);
 
                 // Get the class object to work with via reflection
                 var classLicenceManager = assembly.GetType("csa.Registration.LicenceManager", true);
@@ -203,7 +203,6 @@ Or visit support.example";
                 try
                 {
                     response = (HttpWebResponse)request.GetResponse();
-                    var responseCode = response.StatusCode;
                 }
                 catch (Exception exx)
                 {
@@ -217,7 +216,7 @@ Or visit support.example";
                         using (StreamWriter sw = new StreamWriter(tempFile))
                         {
                             MyComputer.Clipboard.SetText(tempFile);
-                            string msg = $"{os};{machine};{time}"; ;
+                            string msg = $"{os};{machine};{time}";
                             sw.Write(msg);
                         }
                     }
@@ -238,14 +237,14 @@ Or visit support.example";
 
         }
 
-        public static void Log(string message,string exe)
+        public static void Log(string message,string appPath)
         {
             try
             {
                 // Drops the last six characters before adding the file name, so "C:\Data\Inst\"
                 // logs to "C:\Data\installLog.log". A value shorter than six throws, and the catch
                 // loses the message.
-                string logPath = exe.Substring(0, exe.Length - 6) + @"\installLog.log";
+                string logPath = appPath.Substring(0, appPath.Length - 6) + @"\installLog.log";
 
                 // Created first so the reader below doesn't fail on a first run.
                 if (!File.Exists(logPath))
@@ -292,8 +291,8 @@ Or visit support.example";
             if (oldInstall)
             {
                 //upgrade database
-                DatabaseUpgraderOct2023 duo = new DatabaseUpgraderOct2023(DataPath + "FSDB.csa");
-                duo.UpgradeDatabase();
+                DatabaseUpgraderOct2023 upgrader = new DatabaseUpgraderOct2023(DataPath + "FSDB.csa");
+                upgrader.UpgradeDatabase();
                 
             }
 
@@ -371,17 +370,17 @@ Or visit support.example";
 
         public bool UpdateVersionInfo(string file)
         {
-            string executableDir = ( Context.Parameters["TARGETDIR"] );
+            string executableDir = Context.Parameters["TARGETDIR"];
 
-            string localrojexDir =  Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Belnovel Technology\csap\";
+            string localInfoDir =  Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Belnovel Technology\csap\";
             
 
-            string localInfoFile = localrojexDir + @"VersionInfo.json";
+            string localInfoFile = localInfoDir + @"VersionInfo.json";
 
             try
             {
                 // The folder is made on a first install; an existing copy is overwritten.
-                Directory.CreateDirectory(localrojexDir);
+                Directory.CreateDirectory(localInfoDir);
                 File.Copy(file, localInfoFile, true);
                 return true;
             }
