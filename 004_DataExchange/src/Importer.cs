@@ -20,7 +20,7 @@ namespace DataExchange
         private int nameCount;
         private static string fileToImport;
         string tempFile = String.Empty;
-        bool columsCompared = false;
+        bool columnsCompared = false;
         /// <summary>
         /// tempFileMade is static and is never reset, while tempFile is per instance.
         /// </summary>
@@ -57,7 +57,7 @@ namespace DataExchange
                 // Only the first table goes through the column check and the temp-copy upgrade.
                 // The flag stops later tables from copying and altering again. Both tables are
                 // then re-read so that "proposed" reflects the upgraded layout.
-                if (!columsCompared) { 
+                if (!columnsCompared) { 
 
                 CompareAndModifyColumns(current, proposed);
                     current = GetTable(table, currentConString);
@@ -346,7 +346,7 @@ namespace DataExchange
             // DDL there and not on the original file.
             importingConString = strBuilder.ConnectionString;
             AlterTables();
-            columsCompared = true;
+            columnsCompared = true;
         }
 
         private bool ValidateFile(string databaseFile, string conString)
@@ -400,7 +400,6 @@ namespace DataExchange
 
         private static bool ModifyTable(string qry)
         {
-            bool result = false;
             using (OleDbConnection connection = new OleDbConnection(importingConString))
             {
                 connection.Open();
@@ -421,7 +420,7 @@ namespace DataExchange
 
                 }
             }
-            return result;
+            return false;
         }
 
 
@@ -443,16 +442,14 @@ namespace DataExchange
             }
         }
 
-        private DataTable Extract(DataTable table1, DataTable table2, params string[] columns)
+        private DataTable Extract(DataTable current, DataTable proposed, params string[] columns)
 
         {
             // The current table is only searched and is never modified.
-            DataTable result = table1;
-            var mytable2 = table2; int rowSource = mytable2.Rows.Count;
 
-            List<DataRow> importedRows = new List<DataRow>();
+            List<DataRow> existingRows = new List<DataRow>();
 
-            foreach (DataRow meetings in mytable2.Rows)
+            foreach (DataRow row in proposed.Rows)
             {
                 string expr = string.Empty;
 
@@ -461,29 +458,29 @@ namespace DataExchange
                     // Builds a DataTable.Select filter that matches every key column. For example,
                     // keys "PubID","Mnth" give "PubID='5' AND Mnth='Jan'". Single quotes inside
                     // values are doubled so that the filter string still parses.
-                    expr += $"{column}='{meetings[column].ToString().Replace("'", "''")}' AND ";
+                    expr += $"{column}='{row[column].ToString().Replace("'", "''")}' AND ";
                 }
                 // Removes the trailing " AND ", which is 5 characters. This needs at least one key
                 // column.
                 expr = expr.Substring(0, expr.Length - 5);
 
-                DataRow[] names = result.Select(expr);
+                DataRow[] matches = current.Select(expr);
 
-                if (names.Length > 0)
+                if (matches.Length > 0)
                 {
-                    importedRows.Add(meetings);
+                    existingRows.Add(row);
                 }
             }
 
             // Matches are collected first and removed afterwards, because removing rows while
             // enumerating the same Rows collection would throw.
-            foreach (DataRow row in importedRows)
+            foreach (DataRow row in existingRows)
             {
-                mytable2.Rows.Remove(row);
+                proposed.Rows.Remove(row);
             }
             // Returns the imported table minus the rows whose key columns already appear in the
             // current table. Only rows that are new by key remain.
-            return mytable2;
+            return proposed;
         }
     }
 
